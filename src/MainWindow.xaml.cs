@@ -23,9 +23,9 @@ namespace DriverInformation
     /// </summary>
     public partial class MainWindow
     {
-        private const string serverBase = "https://profiles.example";
-        private const string profileBase = "https://profiles.example/profiles/";
-        private const string pictureBase = "https://profiles.example/pictures/";
+        private static readonly string serverBase = System.Configuration.ConfigurationManager.AppSettings["serverBase"];
+        private static readonly string profileBase = serverBase + "/profiles/";
+        private static readonly string pictureBase = serverBase + "/pictures/";
 
         private readonly IRacingSdkUpdater sdkUpdater;
 
