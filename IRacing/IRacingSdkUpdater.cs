@@ -79,7 +79,7 @@ namespace IRacing
                 }
                 catch (FileNotFoundException)
                 {
-                    Close();
+                    // Not running: try again at the next poll.
                 }
             }
 

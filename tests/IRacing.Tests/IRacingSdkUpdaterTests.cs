@@ -1,4 +1,3 @@
-using IRacing;
 using IRacingSim;
 using System;
 using System.Collections.Concurrent;
