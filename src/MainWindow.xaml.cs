@@ -9,6 +9,7 @@ using System.Linq;
 using System.Media;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
@@ -267,6 +268,7 @@ namespace DriverInformation
 
                 // Load current picture.
                 if (!string.IsNullOrWhiteSpace(pictureUrl)) LoadImage(serverBase + pictureUrl);
+                else imageBox.Source = null;
             }
             else
             {
@@ -300,12 +302,20 @@ namespace DriverInformation
             }
         }
 
-        private void UpdateButton_Click(object sender, RoutedEventArgs e)
+        private async void UpdateButton_Click(object sender, RoutedEventArgs e)
         {
-            UploadDriver();
+            // Upload driver, beeping when the server can't be reached.
+            try
+            {
+                await UploadDriver().ConfigureAwait(true);
+            }
+            catch (HttpRequestException)
+            {
+                SystemSounds.Beep.Play();
+            }
         }
 
-        private async void UploadDriver()
+        private async Task UploadDriver()
         {
             // Upload driver data.
             bool fileExists;
@@ -366,10 +376,10 @@ namespace DriverInformation
             {
 
                 var image = (BitmapSource)imageBox.Source;
-                var offsetX = Math.Round(-translateTransform.X / scaleTransform.ScaleX);
-                var offsetY = Math.Round(-translateTransform.Y / scaleTransform.ScaleX);
-                var width = Math.Round(imageBorder.Width / scaleTransform.ScaleX);
-                var height = Math.Round(imageBorder.Height / scaleTransform.ScaleY);
+                var offsetX = Math.Round(-translateTransform.X / scaleTransform.ScaleX * image.PixelWidth / image.Width);
+                var offsetY = Math.Round(-translateTransform.Y / scaleTransform.ScaleX * image.PixelHeight / image.Height);
+                var width = Math.Round(imageBorder.Width / scaleTransform.ScaleX * image.PixelWidth / image.Width);
+                var height = Math.Round(imageBorder.Height / scaleTransform.ScaleY * image.PixelHeight / image.Height);
                 var rect = new Int32Rect((int)offsetX, (int)offsetY, (int)width, (int)height);
                 var cropBitmap = new CroppedBitmap(image, rect);
                 var resizeBitmap = new TransformedBitmap(cropBitmap, new ScaleTransform(480 / width, 360 / height));
@@ -384,7 +394,7 @@ namespace DriverInformation
                     encoder.Save(fileStream);
                 }
 
-                using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose))
                 {
                     var stream = new StreamContent(fileStream);
                     var content = new MultipartFormDataContent();
@@ -422,6 +432,8 @@ namespace DriverInformation
                 }
                 catch (HttpRequestException)
                 {
+                    SystemSounds.Beep.Play();
+                    return;
                 }
             }
 
