@@ -60,10 +60,10 @@ namespace DriverInformation
 
             // Start iRacing SDK updating.
             sdkUpdater = new IRacingSdkUpdater { TelemetryUpdateFrequency = 10.0 };
-            sdkUpdater.Connected += SdkWrapper_Connected;
-            sdkUpdater.Disconnected += SdkWrapper_Disconnected;
-            sdkUpdater.SessionInfoUpdated += SdkWrapper_SessionInfoUpdated;
-            sdkUpdater.TelemetryUpdated += SdkWrapper_TelemetryUpdated;
+            sdkUpdater.Connected += SdkUpdater_Connected;
+            sdkUpdater.Disconnected += SdkUpdater_Disconnected;
+            sdkUpdater.SessionInfoUpdated += SdkUpdater_SessionInfoUpdated;
+            sdkUpdater.TelemetryUpdated += SdkUpdater_TelemetryUpdated;
             sdkUpdater.Start();
         }
 
@@ -73,13 +73,13 @@ namespace DriverInformation
             sdkUpdater.Stop();
         }
 
-        private void SdkWrapper_TelemetryUpdated(object sender, IRacingSdkUpdater.TelemetryUpdatedEventArgs e)
+        private void SdkUpdater_TelemetryUpdated(object sender, IRacingSdkUpdater.TelemetryUpdatedEventArgs e)
         {
             // Set replay playing flag.
             ReplayPlaying = e.TelemetryInfo.IsReplayPlaying.Value;
         }
 
-        private void SdkWrapper_SessionInfoUpdated(object sender, IRacingSdkUpdater.SessionInfoUpdatedEventArgs e)
+        private void SdkUpdater_SessionInfoUpdated(object sender, IRacingSdkUpdater.SessionInfoUpdatedEventArgs e)
         {
             // Set driver from session info.
             try
@@ -96,13 +96,13 @@ namespace DriverInformation
             }
         }
 
-        private void SdkWrapper_Disconnected(object sender, EventArgs e)
+        private void SdkUpdater_Disconnected(object sender, EventArgs e)
         {
             // Set connection flag.
             Connected = false;
         }
 
-        private void SdkWrapper_Connected(object sender, EventArgs e)
+        private void SdkUpdater_Connected(object sender, EventArgs e)
         {
             // Set connection flag.
             Connected = true;
